@@ -62,7 +62,7 @@ namespace Microsoft
                 
                 if (progress != 0)
                 {
-                    percentOfProgress = progress / 5;
+                    percentOfProgress = progress * 40 / 100;
                 }
             }
         }

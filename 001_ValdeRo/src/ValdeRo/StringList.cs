@@ -1,0 +1,5 @@
+namespace ValdeRo {
+    public class StringList {
+        public string[] list = new string[ 236 ];
+    }
+}

@@ -1,0 +1,5 @@
+namespace ValdeRo {
+    public class StringP {
+        public string str;
+    }
+}

@@ -1,0 +1,8 @@
+namespace Microsoft
+{
+    public partial class ProgressBar
+    {
+        private int progress;
+        private int percentOfProgress;
+    }
+}
