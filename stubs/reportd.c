@@ -3,7 +3,6 @@
    registry of xreglib.c and answers GenerateReport's two handshakes, writing
    the report and its page from the values the caller set. Runs until killed. */
 #include <stdio.h>
-#include <stdlib.h>
 #include <string.h>
 #include <sys/stat.h>
 #include <unistd.h>
@@ -12,6 +11,7 @@
 
 int XRegGetValue( int machine, const char *path, char *val, int size );
 int XRegSetValue( int machine, const char *path, const char *val );
+const char *XRegStore( void );
 
 static int IsSet( const char *path ) {
     char go[ 8 ];
@@ -25,14 +25,13 @@ static void Get( const char *path, char *val ) {
 
 static void WriteReport( void ) {
     char dir[ 1024 ], start[ 1024 ], stop[ 1024 ], agent[ 1024 ], type[ 1024 ], file[ 5200 ];
-    const char *root = getenv( "XREG_STORE" );
     FILE *f;
     Get( "/temp/Antivirus/Stats/ReportPath", dir );
     Get( "/temp/Antivirus/Stats/StartDate", start );
     Get( "/temp/Antivirus/Stats/StopDate", stop );
     Get( "/temp/Antivirus/Stats/Agent", agent );
     Get( "/temp/Antivirus/Stats/ReportType", type );
-    snprintf( file, sizeof( file ), "%s/%s", root ? root : "/tmp/xreg", dir );
+    snprintf( file, sizeof( file ), "%s/%s", XRegStore(), dir );
     mkdir( file, 0777 );
     snprintf( file + strlen( file ), 4096, "/report-%s-%s-%s.txt", type, start, stop );
     if ( ( f = fopen( file, "w" ) ) != NULL ) {

@@ -15,9 +15,13 @@
 
 static DIR *enums[ MAX_ENUMS ];
 
-static void KeyPath( char *out, const char *path, const char *file ) {
+const char *XRegStore( void ) {
     const char *root = getenv( "XREG_STORE" );
-    snprintf( out, 4096, "%s/%s%s", root ? root : "/tmp/xreg", path, file );
+    return root ? root : "/tmp/xreg";
+}
+
+static void KeyPath( char *out, const char *path, const char *file ) {
+    snprintf( out, 4096, "%s/%s%s", XRegStore(), path, file );
 }
 
 static void MakeKey( char *dir ) {
