@@ -33,5 +33,6 @@ public class ProgressBarTests {
         Assert.Equal( 40, Regex.Matches( Render( bar ), "background-color:Red" ).Count );
         bar.PercentageOfProgress = -5;
         Assert.Equal( 0, bar.PercentageOfProgress );
+        Assert.DoesNotContain( "background-color:Red", Render( bar ) );
     }
 }

@@ -64,6 +64,10 @@ namespace Microsoft
                 {
                     percentOfProgress = progress * 40 / 100;
                 }
+                else
+                {
+                    percentOfProgress = 0;
+                }
             }
         }
 
