@@ -10,7 +10,7 @@ namespace Microsoft
         public ProgressBar() 
         {
             progress = 0;
-            percentOfProgress = 0;
+            filledCells = 0;
             BackColor = Color.LightGray;
             ForeColor = Color.Blue;
         }
@@ -62,11 +62,11 @@ namespace Microsoft
                 
                 if (progress != 0)
                 {
-                    percentOfProgress = progress * 40 / 100;
+                    filledCells = progress * 40 / 100;
                 }
                 else
                 {
-                    percentOfProgress = 0;
+                    filledCells = 0;
                 }
             }
         }
@@ -88,7 +88,7 @@ namespace Microsoft
                 cell.Width = 10;
                 cell.Height = 16;
 
-                if ( i < percentOfProgress)
+                if ( i < filledCells)
                 {
                     cell.BackColor = ForeColor;
                 }

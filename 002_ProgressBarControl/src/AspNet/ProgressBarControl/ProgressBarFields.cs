@@ -3,6 +3,6 @@ namespace Microsoft
     public partial class ProgressBar
     {
         private int progress;
-        private int percentOfProgress;
+        private int filledCells;
     }
 }
