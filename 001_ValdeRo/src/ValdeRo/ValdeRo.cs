@@ -343,7 +343,7 @@ namespace ValdeRo {
             IntPtr ptr;
             string path = "";
             string s1 = "";
-            int i1;
+            int iLastSlash;
             StringP sCountryFile = new StringP();
 
             try {
@@ -359,8 +359,8 @@ namespace ValdeRo {
                 path = Marshal.PtrToStringAnsi( ptr );
 
             if ( path.Length > 0 ) {
-                i1 = path.LastIndexOf( "\\" );
-                s1 = path.Substring( 0, i1 - 4 );
+                iLastSlash = path.LastIndexOf( "\\" );
+                s1 = path.Substring( 0, iLastSlash - 4 );
                 s1 += "countries.txt";
                 sCountryFile.str = s1;
             }
@@ -647,7 +647,7 @@ namespace ValdeRo {
         public int GetCheckInterval( ref StringP val ) {
             int iRet = 0;
             string s = "";
-            int i1 = 0, i11 = 0;
+            int iSecs = 0, iHours = 0;
             IntPtr ptr;
 
             try {
@@ -658,14 +658,14 @@ namespace ValdeRo {
 
             if ( XRegGetValue( LOCAL_MACHINE, "/live/CheckSecs", ptr, 512 ) == 0 ) {
                 s = Marshal.PtrToStringAnsi( ptr );
-                i1 = Convert.ToInt32( s );
-                if ( i1 <= 0 )
-                    i1 = 28800;
+                iSecs = Convert.ToInt32( s );
+                if ( iSecs <= 0 )
+                    iSecs = 28800;
             } else
-                i1 = 28800;
+                iSecs = 28800;
 
-            i11 = i1 / 3600;
-            val.str = i11.ToString();
+            iHours = iSecs / 3600;
+            val.str = iHours.ToString();
             Marshal.FreeCoTaskMem( ptr );
             return iRet;
         }
