@@ -344,7 +344,6 @@ namespace ValdeRo {
             string path = "";
             string s1 = "";
             int iLastSlash;
-            StringP sCountryFile = new StringP();
 
             try {
                 ptr = Marshal.AllocCoTaskMem( 1025 );
@@ -362,7 +361,6 @@ namespace ValdeRo {
                 iLastSlash = path.LastIndexOf( "\\" );
                 s1 = path.Substring( 0, iLastSlash - 4 );
                 s1 += "countries.txt";
-                sCountryFile.str = s1;
             }
 
             StreamReader sr = File.OpenText( s1 );
