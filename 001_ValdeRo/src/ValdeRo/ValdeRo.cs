@@ -541,7 +541,7 @@ namespace ValdeRo {
                 return -1;
             }
 
-            if ( ( ConstructProxySettings( sServer, sPort, sUser, sPass, ptrSet ) ) == 0 ) {
+            if ( ConstructProxySettings( sServer, sPort, sUser, sPass, ptrSet ) == 0 ) {
                 sProx = Marshal.PtrToStringAnsi( ptrSet );
                 XRegSetValue( LOCAL_MACHINE, "/live/ProxySetts", sProx );
             }
@@ -1111,16 +1111,16 @@ namespace ValdeRo {
             iFolder = 0;
             for ( i = 0; i < strs1.Length - 1; i++ ) {
                 if ( files.Length + strs1[i].Length + 1 < 50 && sites.Length + strs2[i].Length + 1 < 50 ) {
-                    files += strs1[i].ToString();
+                    files += strs1[i];
                     files += ";";
-                    sites += strs2[i].ToString();
+                    sites += strs2[i];
                     sites += ";";
                 } else {
                     iFolder++;
                     iRet = XRegSetValue( LOCAL_MACHINE, "/NetProtect/Agents/SharePoint/Demand/File" + iFolder, files );
                     iRet = XRegSetValue( LOCAL_MACHINE, "/NetProtect/Agents/SharePoint/Demand/Site" + iFolder, sites );
-                    files = strs1[i].ToString();
-                    sites = strs2[i].ToString();
+                    files = strs1[i];
+                    sites = strs2[i];
                     files += ";";
                     sites += ";";
                 }
